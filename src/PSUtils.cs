@@ -792,9 +792,13 @@ namespace ScoutUtil.Utils
                 using (var powershell = PowerShell.Create())
                 {
                     powershell.Commands = command;
-                    // Non-terminating errors from Move-Item are not inspected, so this returns
-                    // true unless something throws.
                     powershell.Invoke();
+                    // A non-terminating error from Move-Item goes to the catch below, which
+                    // journals it and returns false.
+                    if (powershell.Streams.Error.Count > 0)
+                    {
+                        throw powershell.Streams.Error[0].Exception;
+                    }
                     return true;
                 }
             }
