@@ -673,19 +673,19 @@ namespace ScoutUtil.Utils
                 UploadContext.journal.AddMessage(
                     System.Reflection.MethodBase.GetCurrentMethod().Name,
                     "Load Support Article {0}",
-                    DefaultSupportArticle);
+                    string.IsNullOrEmpty(url) ? DefaultSupportArticle : url);
             }
             try
             {
-                // A null or empty url opens the default support article; the log above always
-                // records the default even when another url is opened.
+                // A null or empty url opens the default support article; the log above records
+                // the url that is opened.
                 if (string.IsNullOrEmpty(url))
                 {
-                    Process.Start(DefaultSupportArticle);
+                    Process.Start(new ProcessStartInfo(DefaultSupportArticle) { UseShellExecute = true });
                 }
                 else
                 {
-                    Process.Start(url);
+                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
                 }
             }
             catch (Exception ex)
