@@ -10,7 +10,7 @@ namespace ScoutUtil.Utils.Common
     {
         public static void Error(string message, Exception ex = null, string source = null)
         {
-            Console.Error.WriteLine("{0:u} ERROR {1}{2}{3}",
+            Console.Error.WriteLine("{0:yyyy-MM-dd HH:mm:ss} ERROR {1}{2}{3}",
                 DateTime.Now,
                 source == null ? "" : source + ": ",
                 message,
@@ -19,7 +19,7 @@ namespace ScoutUtil.Utils.Common
 
         public static void Debug(string message)
         {
-            Console.Error.WriteLine("{0:u} DEBUG {1}", DateTime.Now, message);
+            Console.Error.WriteLine("{0:yyyy-MM-dd HH:mm:ss} DEBUG {1}", DateTime.Now, message);
         }
     }
 }

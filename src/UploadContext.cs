@@ -15,7 +15,7 @@ namespace ScoutUtil.Utils.TelemetryService
     {
         public void AddMessage(string source, string format, params object[] args)
         {
-            File.AppendAllText(path, string.Format("{0:u} {1}: {2}", DateTime.Now, source, string.Format(format, args)) + Environment.NewLine);
+            File.AppendAllText(path, string.Format("{0:yyyy-MM-dd HH:mm:ss} {1}: {2}", DateTime.Now, source, string.Format(format, args)) + Environment.NewLine);
         }
     }
 }
