@@ -284,18 +284,17 @@ namespace ScoutUtil.Utils
 
                     powershell.Commands = getPSCommand(scriptBlockCode, remoteMachineName);
 
-                    // The error stream is checked before Invoke, so it is empty here; errors from
-                    // the actual query are not inspected.
+                    // Only the first matching uninstall entry is used when both 32- and 64-bit
+                    // registry views list the product.
+                    PSObject result = powershell.Invoke().FirstOrDefault();
+
+                    // Errors from the query are logged and give an empty version.
                     if (powershell.Streams.Error.Count > 0)
                     {
                         Logging.Error(powershell.Streams.Error[0].Exception.Message);
                         return version;
                     }
 
-
-                    // Only the first matching uninstall entry is used when both 32- and 64-bit
-                    // registry views list the product.
-                    PSObject result = powershell.Invoke().FirstOrDefault();
                     if (result != null)
                     {
                         version = result.ToString();
@@ -732,15 +731,15 @@ namespace ScoutUtil.Utils
 
                     powershell.Commands = getPSCommand(scriptBlockCode, remoteMachineName);
 
-                    // As in GetTelemetryVersion, this runs before Invoke; failures surface through
-                    // the catch, and -1 means the version is unknown.
+                    // As in GetTelemetryVersion, errors from the query are logged, and -1 means
+                    // the version is unknown.
+                    PSObject result = powershell.Invoke().FirstOrDefault();
                     if (powershell.Streams.Error.Count > 0)
                     {
                         Logging.Error(powershell.Streams.Error[0].Exception.Message);
                         return -1;
                     }
 
-                    PSObject result = powershell.Invoke().FirstOrDefault();
                     if (result != null)
                     {
                         // Int32.Parse throws on non-numeric output; the broad catch turns that
