@@ -964,8 +964,8 @@ namespace ScoutUtil.Utils
             {
                 using (var powershell = PowerShell.Create())
                 {
-                    var getPVSTaskStateWithStarScript = @"Import-Module {0}; Get-PvsTask -TaskId {1}";
-                    var getPVSTaskStateScript = String.Format(getPVSTaskStateWithStarScript, QuoteForScript(snapInLocation + @"\Citrix.PVS.SnapIn.dll"), taskId);
+                    var getPVSTaskStateScriptFormat = @"Import-Module {0}; Get-PvsTask -TaskId {1}";
+                    var getPVSTaskStateScript = String.Format(getPVSTaskStateScriptFormat, QuoteForScript(snapInLocation + @"\Citrix.PVS.SnapIn.dll"), taskId);
 
                     powershell.Commands = getPSCommand(getPVSTaskStateScript, machineName);
                     PSDataCollection<PSObject> output = InvokePS(powershell, token);
@@ -1001,8 +1001,8 @@ namespace ScoutUtil.Utils
             {
                 using (var powershell = PowerShell.Create())
                 {
-                    var stopPvsTaskWithStarScript = @"Import-Module {0}; Stop-PvsTask -TaskId {1}";
-                    var stopPvsTaskScript = String.Format(stopPvsTaskWithStarScript, QuoteForScript(snapInLocation + @"\Citrix.PVS.SnapIn.dll"), taskId);
+                    var stopPvsTaskScriptFormat = @"Import-Module {0}; Stop-PvsTask -TaskId {1}";
+                    var stopPvsTaskScript = String.Format(stopPvsTaskScriptFormat, QuoteForScript(snapInLocation + @"\Citrix.PVS.SnapIn.dll"), taskId);
 
                     powershell.Commands = getPSCommand(stopPvsTaskScript, machineName);
                     InvokePS(powershell, CancellationToken.None);
