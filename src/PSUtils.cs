@@ -345,7 +345,7 @@ namespace ScoutUtil.Utils
             }
             catch (Exception ex)
             {
-                Utils.Common.Logging.Debug("try to start remote machine [" + remoteMachineName + "] Telemetry Service failed: " +ex.Message);
+                Logging.Debug("try to start remote machine [" + remoteMachineName + "] Telemetry Service failed: " +ex.Message);
             }
         }
 
@@ -562,9 +562,9 @@ namespace ScoutUtil.Utils
             var frequency = result.Properties["UploadFrequency"].Value.ToString();
             var day = result.Properties["DayOfWeek"].Value.ToString();
             TimeSpan startTime;
-            // A boxed TimeSpan passes the "is TimeSpan?" check; a missing or differently typed
-            // StartTime makes the whole schedule read fail with null.
-            if (result.Properties["StartTime"].Value is TimeSpan?)
+            // A missing or differently typed StartTime makes the whole schedule read fail with
+            // null.
+            if (result.Properties["StartTime"].Value is TimeSpan)
             {
                 startTime = (TimeSpan)result.Properties["StartTime"].Value;
             }
@@ -877,7 +877,7 @@ namespace ScoutUtil.Utils
                     // Turning on connector detection relies on the resource script containing the
                     // exact text "$DetectConnector = $false"; if that text changes, the replace
                     // silently does nothing.
-                    if (context == "DetectDeploymentType") //indicates detecting Deployment typee
+                    if (context == "DetectDeploymentType") //indicates detecting Deployment type
                     {
                         machineRoleScript = machineRoleScript.Replace("$DetectConnector = $false", "$DetectConnector = $true");
                     }
